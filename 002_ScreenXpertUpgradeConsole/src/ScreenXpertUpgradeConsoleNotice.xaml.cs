@@ -8,6 +8,7 @@ using System.Windows.Interop;
 using BusinessIntelligenceCollection;
 
 using BusinessIntelligenceCollection.Collection;
+using Collection = BusinessIntelligenceCollection.Collection;
 
 namespace ScreenXpertUpgradeConsole
 {

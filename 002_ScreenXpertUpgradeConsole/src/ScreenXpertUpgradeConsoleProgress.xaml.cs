@@ -55,26 +55,35 @@ namespace ScreenXpertUpgradeConsole
             (sender as Window).WindowState = WindowState.Maximized;
             StringBuilder sb = new StringBuilder(256);
 
-            // None of these threads sets IsBackground, so each one keeps the process alive until
-            // it returns. The animation thread ends only after App.DownloadForm is set.
+            // The animation thread ends only after App.DownloadForm is set. The detection threads
+            // never return, so they are background threads: closing the application ends them.
             Thread dotAmination = new Thread(Animation_dot);
             dotAmination.Start();
 
-            Thread QueryReturnCode = new Thread(Utility.AtkInfUpdate_DetectReturnCode);
+            Thread QueryReturnCode = new Thread(Utility.AtkInfUpdate_DetectReturnCode) { IsBackground = true };
             QueryReturnCode.Start();
 
             // All detection threads start before the state check below, so they run even when
             // Loaded returns early.
-            Thread biosReturnCode = new Thread(Utility.FactoryTool_DetectReturnCode);
+            Thread biosReturnCode = new Thread(Utility.FactoryTool_DetectReturnCode) { IsBackground = true };
             biosReturnCode.Start();
 
-            Thread g1UWPRemoveReturnCode = new Thread(Utility.G1UWPRemove_DetectReturnCode);
+            Thread g1UWPRemoveReturnCode = new Thread(Utility.G1UWPRemove_DetectReturnCode) { IsBackground = true };
             g1UWPRemoveReturnCode.Start();
 
-            Thread goodixReturnCode = new Thread(Utility.Goodix_DetectReturnCode);
+            Thread goodixReturnCode = new Thread(Utility.Goodix_DetectReturnCode) { IsBackground = true };
             goodixReturnCode.Start();
 
-            Thread screenXpertInfReturnCode = new Thread(Utility.ScreenXpertInf_DetectReturnCode);
+            Thread goodixResetReturnCode = new Thread(Utility.GoodixReset_DetectReturnCode) { IsBackground = true };
+            goodixResetReturnCode.Start();
+
+            Thread goodixUpdateBinReturnCode = new Thread(Utility.GoodixUpdateBin_DetectReturnCode) { IsBackground = true };
+            goodixUpdateBinReturnCode.Start();
+
+            Thread goodixUpdateCfgReturnCode = new Thread(Utility.GoodixUpdateCfg_DetectReturnCode) { IsBackground = true };
+            goodixUpdateCfgReturnCode.Start();
+
+            Thread screenXpertInfReturnCode = new Thread(Utility.ScreenXpertInf_DetectReturnCode) { IsBackground = true };
             screenXpertInfReturnCode.Start();
 
             // If the upgrade has already finished or failed, the worker is never started, so this
@@ -498,7 +507,6 @@ namespace ScreenXpertUpgradeConsole
                     BIManager.BISendEventNoWait("Error", BI_BEHAVIOR.BI_BEHAVIOR_LOGS, BI_PAGES.CONSOLE_ERROR_PAGE, 1);
                     break;
                 default:
-                    bw.ReportProgress(0);
                     break;
             }
         }

@@ -23,6 +23,7 @@ namespace BusinessIntelligenceTransfer
         private string _clientCallerAppName;
         private string _clientSerialNumber;
         private string _TrackID;
+        private string _uploadAddress;
         private object _serialCountLock;
         private long _trackSerialCount;
         private static Lazy<BusinessIntelligenceUploader> LazyInstance = new Lazy<BusinessIntelligenceUploader>(() => { return new BusinessIntelligenceUploader(); });
@@ -112,6 +113,12 @@ namespace BusinessIntelligenceTransfer
         {
             get { return this._TrackID; }
             set { this._TrackID = value; }
+        }
+
+        public string UploadAddress
+        {
+            get { return this._uploadAddress; }
+            set { this._uploadAddress = value; }
         }
     }
 

@@ -5,10 +5,54 @@ using System.Text;
 using BusinessIntelligence.ProtoBuf;
 using System.Dynamic;
 using System.Linq;
+using System.Net.Http;
 using Microsoft.Win32;
 
 namespace BusinessIntelligenceTransfer.Uploader
 {
+    /// <summary>
+    /// Sends one payload to the upload address: a BITrackingClientEncryptedData envelope whose
+    /// Package is the serialized payload encrypted with the track id. A 2xx answer deletes the
+    /// .abi file the payload came from.
+    /// </summary>
+    internal sealed class PayloadUploader : IDisposable
+    {
+        private HttpClient _httpClient = new HttpClient();
+
+        public BIUploadStatus SendBIPayLoad(BITrackingClientReportData payload, string abiFile, string trackId)
+        {
+            try
+            {
+                BITrackingClientEncryptedData envelope = new BITrackingClientEncryptedData(1);
+                envelope.Track_ID = string.IsNullOrEmpty(trackId) ? payload.Track_ID : trackId;
+                using (CryptoURLHelper crypto = new CryptoURLHelper())
+                {
+                    envelope.Package = crypto.CreateCode2(ProtoBuffer.ProtoSerialize(payload), envelope.Track_ID);
+                }
+                using (ByteArrayContent content = new ByteArrayContent(ProtoBuffer.ProtoSerialize(envelope)))
+                using (HttpResponseMessage response = _httpClient.PostAsync(BusinessIntelligenceUploader.Context.UploadAddress, content).Result)
+                {
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        return BIUploadStatus.Fail;
+                    }
+                }
+                File.Delete(abiFile);
+                return BIUploadStatus.Success;
+            }
+            catch (Exception)
+            {
+                return BIUploadStatus.Fail;
+            }
+        }
+
+        public void Dispose()
+        {
+            _httpClient.Dispose();
+            GC.SuppressFinalize(this);
+        }
+    }
+
     internal sealed class CryptoURLHelper : IDisposable
     {
         private byte[] InitHeader = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };

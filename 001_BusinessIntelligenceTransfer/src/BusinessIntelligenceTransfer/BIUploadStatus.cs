@@ -1,0 +1,10 @@
+namespace BusinessIntelligenceTransfer
+{
+    public enum BIUploadStatus
+    {
+        Success,
+        Fail,
+        PathFail,
+        NoRecords
+    }
+}
