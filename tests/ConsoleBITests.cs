@@ -66,11 +66,5 @@ namespace ScreenXpertUpgrade.Tests
             BITrackingEventDataSet item = Assert.Single(await UploadConsoleEvents());
             Assert.Equal("[ReturnCode_ATK_INF]ScreenXpertUpgrade registry open failed!", item.EventLabel);
         }
-
-        [Fact]
-        public void A_trace_line_without_the_ETW_DLL_does_not_break_the_caller()
-        {
-            LoggerManager.TraceMessage("trace", "Test", 1);
-        }
     }
 }

@@ -21,5 +21,13 @@ namespace ScreenXpertUpgradeConsole
         {
             Application.Current.Shutdown();
         }
+
+        /// <summary>
+        /// The wizard is only hidden, so closing the dialog must end the application too.
+        /// </summary>
+        private void Restart_Close(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            Application.Current.Shutdown();
+        }
     }
 }
