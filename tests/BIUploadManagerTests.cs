@@ -56,10 +56,10 @@ namespace ScreenXpertUpgrade.Tests
 
             using (BIUploadManager manager = NewManager())
             {
-                await manager.SendBIAllReportAsync();
-                WaitUntil(() => Reports().Count == 2 && !File.Exists(first) && !File.Exists(second));
+                Assert.Equal(BIUploadStatus.Success, await manager.SendBIAllReportAsync());
             }
 
+            Assert.False(File.Exists(first) || File.Exists(second));
             Assert.Equal(new[] { "AppOne", "AppTwo" }, Reports().Select(r => r.Track_ID).OrderBy(t => t));
             Assert.Equal(2, Reports().Select(r => r.Track_Serial_Count).Distinct().Count());
         }
@@ -75,9 +75,10 @@ namespace ScreenXpertUpgrade.Tests
             using (BIUploadManager manager = NewManager())
             {
                 Assert.Equal(BIUploadStatus.Success, await manager.SendBIReportAsync(Path.GetDirectoryName(uap), Path.GetDirectoryName(desktop)));
-                WaitUntil(() => Reports().Count == 2 && !File.Exists(uap) && !File.Exists(desktop));
             }
 
+            // The manager is disposed as soon as the call returns: the uploads are done by then.
+            Assert.False(File.Exists(uap) || File.Exists(desktop));
             Assert.Equal(2, Reports().Single(r => r.Track_ID == "UapApp").BITrackingEventGroups.Single().Client_Events.Single().EventCount);
             Assert.Equal(3, Reports().Single(r => r.Track_ID == "DesktopApp").BITrackingEventGroups.Single().Client_Events.Single().EventCount);
         }
@@ -115,9 +116,13 @@ namespace ScreenXpertUpgrade.Tests
                 BusinessIntelligenceUploader.Context.UploadAddress = "http://127.0.0.1:" + FreePort() + "/";
                 Assert.Equal(BIUploadStatus.Fail, await manager.SendBIAllReportAndWaitFinishAsync("AppOne"));
                 Assert.True(File.Exists(file));
+                Assert.Equal(BIUploadStatus.Fail, await manager.SendBIReportAsync(folder, NewFolder()));
+                Assert.True(File.Exists(file));
 
                 File.WriteAllBytes(file, new byte[] { 0xFF, 0xFF, 0xFF });
                 Assert.Equal(BIUploadStatus.Fail, await manager.SendBIAllReportAndWaitFinishAsync("AppOne"));
+                Assert.True(File.Exists(file));
+                Assert.Equal(BIUploadStatus.Fail, await manager.SendBIReportAsync(folder, NewFolder()));
                 Assert.True(File.Exists(file));
 
                 File.WriteAllBytes(file, new byte[0]);
@@ -125,6 +130,22 @@ namespace ScreenXpertUpgrade.Tests
                 Assert.True(File.Exists(file));
             }
             Assert.Empty(Reports());
+        }
+
+        [Fact]
+        public void Event_and_group_equality_operators_take_null_on_either_side()
+        {
+            BITrackingEventDataSet item = new BITrackingEventDataSet(), noItem = null, otherNoItem = null;
+            Assert.False(item == noItem);
+            Assert.True(item != noItem);
+            Assert.True(noItem != item);
+            Assert.False(noItem != otherNoItem);
+
+            BITrackingEventConfigSet group = new BITrackingEventConfigSet(), noGroup = null, otherNoGroup = null;
+            Assert.False(group == noGroup);
+            Assert.True(group != noGroup);
+            Assert.True(noGroup != group);
+            Assert.False(noGroup != otherNoGroup);
         }
     }
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using BusinessIntelligence.ProtoBuf;
 using BusinessIntelligenceTransfer;
@@ -94,16 +93,6 @@ namespace ScreenXpertUpgrade.Tests
             {
                 return Server.Reports.ToList();
             }
-        }
-
-        /// <summary>For the calls that do not wait for their uploads.</summary>
-        protected static void WaitUntil(Func<bool> condition)
-        {
-            for (int i = 0; i < 150 && !condition(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(condition());
         }
 
         public void Dispose()

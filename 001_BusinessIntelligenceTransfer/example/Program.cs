@@ -28,13 +28,8 @@ namespace BIUploadExample
                 else if (args[1] == "all")
                     status = manager.SendBIAllReportAsync().Result;
                 else
-                {
-                    Console.WriteLine("Status: " + manager.SendBIAllReportAndWaitFinishAsync(args[1]).Result);
-                    return 0;
-                }
+                    status = manager.SendBIAllReportAndWaitFinishAsync(args[1]).Result;
                 Console.WriteLine("Status: " + status);
-                Console.WriteLine("Press Enter when the uploads have finished.");
-                Console.ReadLine();
             }
             return 0;
         }

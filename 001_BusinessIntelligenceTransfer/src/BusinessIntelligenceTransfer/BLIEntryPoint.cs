@@ -147,8 +147,8 @@ namespace BusinessIntelligenceTransfer
 
             try
             {
-                RegistryKey lm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                RegistryKey biconfig = lm.OpenSubKey(@"SOFTWARE\BRIVERIA\BIConfig");
+                using (RegistryKey lm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (RegistryKey biconfig = lm.OpenSubKey(@"SOFTWARE\BRIVERIA\BIConfig"))
                 if (biconfig != null)
                 {
                     string[] names = biconfig.GetSubKeyNames();
@@ -159,6 +159,7 @@ namespace BusinessIntelligenceTransfer
                             RegistryKey key = lm.OpenSubKey($@"SOFTWARE\BRIVERIA\BIConfig\{apptrackid}");
                             string folder = key.GetValue("folder") as string;
                             string tkid = key.GetValue("trackid") as string;
+                            key.Close();
                             string sz_folder = folder.ToString();
                             string strtkid = tkid.ToString();
                            
@@ -206,7 +207,7 @@ namespace BusinessIntelligenceTransfer
         {
             var result = BIUploadStatus.Fail;
 
-            return await Task.Run(() =>
+            return await Task.Run(async () =>
             {
                 var dicPathTrackId = GetAllTrackIdAndPath();
                 if (dicPathTrackId == null)
@@ -214,11 +215,12 @@ namespace BusinessIntelligenceTransfer
                     return result;
                 }
 
+                List<Task> uploadTasks = new List<Task>();
                 foreach (var item in dicPathTrackId)
                 {
                     _concurrencySemaphore.Wait();
 
-                    Task.Factory.StartNew(async () =>
+                    uploadTasks.Add(Task.Factory.StartNew(async () =>
                     {
                         try
                         {
@@ -249,15 +251,19 @@ namespace BusinessIntelligenceTransfer
                             }
                             
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
-                            
+                            Trace.WriteLine(@"[SendBIAllReportAsync] Exception: " + ex.ToString());
+                        }
+                        finally
+                        {
+                            _concurrencySemaphore.Release();
                         }
                     
-                    });
-                    _concurrencySemaphore.Release();
+                    }).Unwrap());
                 }
 
+                await Task.WhenAll(uploadTasks);
                 return result;
             });
         }
@@ -348,7 +354,7 @@ namespace BusinessIntelligenceTransfer
                 return (BIUploadStatus.PathFail);
             }
 
-            return await Task.Run(() =>
+            return await Task.Run(async () =>
             {
                 this._uapBISource = UapBISource;
                 this._desktopBISource = DesktopBISource;
@@ -360,9 +366,10 @@ namespace BusinessIntelligenceTransfer
                 }
 
                 ////processing with thread task pool
+                List<Task> uploadTasks = new List<Task>();
                 foreach (var fileItem in this._uploadFileList)
                 {
-                    Task.Factory.StartNew(async () =>
+                    uploadTasks.Add(Task.Factory.StartNew(async () =>
                     {
                             try
                             {
@@ -383,15 +390,17 @@ namespace BusinessIntelligenceTransfer
                     }
                     catch (Exception)
                     {
+                        result = BIUploadStatus.Fail;
                         return;
                     }
                     finally
                     {
                         _concurrencySemaphore.Release();
                     }
-                });
+                }).Unwrap());
             }
 
+                await Task.WhenAll(uploadTasks);
                 return result;
             });
         }

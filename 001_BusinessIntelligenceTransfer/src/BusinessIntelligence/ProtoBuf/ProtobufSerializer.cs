@@ -26,6 +26,8 @@ namespace BusinessIntelligence.ProtoBuf
                 else
                     return false;
             }
+            if (((object)y) == null)
+                return false;
             if ((x.EventSubject == y.EventSubject) &&
                 (x.EventCategory == y.EventCategory) &&
                 (x.EventAppID == y.EventAppID) &&
@@ -38,6 +40,8 @@ namespace BusinessIntelligence.ProtoBuf
         public static bool operator !=(BITrackingEventDataSet x, BITrackingEventDataSet y)
         {
             bool different = false;
+            if (((object)x) == null || ((object)y) == null)
+                return ((object)x) != ((object)y);
             if ((x.EventSubject != y.EventSubject) ||
                 (x.EventCategory != y.EventCategory) ||
                 (x.EventAppID != y.EventAppID) ||
@@ -112,6 +116,8 @@ namespace BusinessIntelligence.ProtoBuf
                 else
                     return false;
             }
+            if (((object)y) == null)
+                return false;
             if ((x.UI_Language == y.UI_Language) &&
                 (x.UAP_Version == y.UAP_Version) &&
                 (x.Service_Version == y.Service_Version) &&
@@ -122,6 +128,8 @@ namespace BusinessIntelligence.ProtoBuf
         public static bool operator !=(BITrackingEventConfigSet x, BITrackingEventConfigSet y)
         {
             bool different = false;
+            if (((object)x) == null || ((object)y) == null)
+                return ((object)x) != ((object)y);
             if ((x.UI_Language != y.UI_Language) ||
                 (x.UAP_Version != y.UAP_Version) ||
                 (x.Service_Version != y.Service_Version) ||
