@@ -55,9 +55,9 @@ namespace ScreenXpertUpgradeConsole
             (sender as Window).WindowState = WindowState.Maximized;
             StringBuilder sb = new StringBuilder(256);
 
-            // The animation thread ends only after App.DownloadForm is set. The detection threads
-            // never return, so they are background threads: closing the application ends them.
-            Thread dotAmination = new Thread(Animation_dot);
+            // The animation thread ends after App.DownloadForm is set. It and the detection threads,
+            // which never return, are background threads: closing the application ends them.
+            Thread dotAmination = new Thread(Animation_dot) { IsBackground = true };
             dotAmination.Start();
 
             Thread QueryReturnCode = new Thread(Utility.AtkInfUpdate_DetectReturnCode) { IsBackground = true };
@@ -86,18 +86,21 @@ namespace ScreenXpertUpgradeConsole
             Thread screenXpertInfReturnCode = new Thread(Utility.ScreenXpertInf_DetectReturnCode) { IsBackground = true };
             screenXpertInfReturnCode.Start();
 
-            // If the upgrade has already finished or failed, the worker is never started, so this
-            // window does not poll further and stays on this message.
+            // If the upgrade has already finished or failed, the worker is never started. A
+            // finished upgrade goes on to the download page as a polled success does; after an
+            // error this window stays on its message and can be closed.
             if (Utility.GetCurrentUpdateState(sb) == (int)SXUpdateStatus.SXUpdateStatus_G2UPGRADE_SUCCESS)
             {
                 ProgressPage_ProgressBar.Text = "100%";
                 ProgressPage_Content_Label.Text = sb.ToString();
                 isUpdateSuccess = true;
+                bw_ProgressChanged(this, new ProgressChangedEventArgs((int)SXUpdateStatus.SXUpdateStatus_G2UPGRADE_SUCCESS, sb.ToString()));
                 return;
             }
             else if (Utility.GetCurrentUpdateState(sb) == (int)SXUpdateStatus.SXUpdateStatus_ERROR)
             {
                 ProgressPage_Content_Label.Text = "There are some upgrading error happened ,\n please contact technical support!";
+                (PresentationSource.FromVisual(this) as HwndSource)?.RemoveHook(hwndSourceHook);
                 return;
             }
 
@@ -166,8 +169,8 @@ namespace ScreenXpertUpgradeConsole
             else if (msg == WM_CLOSE)
             {
                 // Swallowing WM_CLOSE blocks Alt+F4 and the title-bar close, so Closing never
-                // fires while this hook is attached. Removing the hook on success is the only way
-                // this window can be closed again.
+                // fires while this hook is attached. The hook is removed on success, or at load
+                // when the upgrade has already failed.
                 handled = true;
             }
 

@@ -140,6 +140,9 @@ namespace ScreenXpertUpgradeConsole {
 
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern uint WaitForSingleObject(IntPtr hHandle, uint dwMilliseconds);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern bool CloseHandle(IntPtr hObject);
         private const uint INFINITE = 0xFFFFFFFF;
         private const uint WAIT_ABANDONED = 0x00000080;
         private const uint WAIT_OBJECT_0 = 0x00000000;
@@ -483,9 +486,8 @@ namespace ScreenXpertUpgradeConsole {
             processForGetVersion.Start();
             processForGetVersion.WaitForExit();
             string tmp = processForGetVersion.StandardOutput.ReadToEnd();
-            // Throwing here skips the StartService.bat step below, so the service stays stopped.
-            if (processForGetVersion.ExitCode == -1)
-                throw new Exception(processForGetVersion.StandardOutput.ReadToEnd());
+            // A failure is thrown only after the StartService.bat step below, so the service runs again.
+            bool getVersionFailed = processForGetVersion.ExitCode == -1;
             processForGetVersion.Close();
 
             // Start Service
@@ -502,6 +504,8 @@ namespace ScreenXpertUpgradeConsole {
             if (processForStart.ExitCode == -1)
                 throw new Exception(processForStart.StandardOutput.ReadToEnd());
             processForStart.Close();
+            if (getVersionFailed)
+                throw new Exception(tmp);
 
             if (tmp != string.Empty)
             {
@@ -754,13 +758,15 @@ namespace ScreenXpertUpgradeConsole {
                 if(hEvent!=IntPtr.Zero)
                 {
                     AtkInfUpdateReturnCode_BI();
+                    CloseHandle(hEvent);
                 }
             }
         }
 
         public static bool AtkInfUpdateReturnCode_BI()
         {
-            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade") != null)
+            using (RegistryKey upgradeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade"))
+            if (upgradeKey != null)
             {
                 // The OpenSubKey check above means the key exists, so a missing value comes back
                 // as the "" default, not null, and ToString cannot fail. The event name is the
@@ -786,13 +792,15 @@ namespace ScreenXpertUpgradeConsole {
                 if (hEvent != IntPtr.Zero)
                 {
                     G1UWPRemoveReturnCode_BI();
+                    CloseHandle(hEvent);
                 }
             }
         }
 
         public static bool G1UWPRemoveReturnCode_BI()
         {
-            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade") != null)
+            using (RegistryKey upgradeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade"))
+            if (upgradeKey != null)
             {
                 G1UWPRemoveReturnCode = Registry.GetValue(ScreenXpertUpgrade_Registry, "G1UWPRemoveReturnCode", "").ToString();
                 BIManager.BISendEventNoWait("ReturnCode_G1UWPRemove_" + G1UWPRemoveReturnCode, BI_BEHAVIOR.BI_BEHAVIOR_EXIT_SXUPGRADE, BI_PAGES.PAGE_CLIENT, 1u);
@@ -815,13 +823,15 @@ namespace ScreenXpertUpgradeConsole {
                 if (hEvent != IntPtr.Zero)
                 {
                     GoodixResetReturnCode_BI();
+                    CloseHandle(hEvent);
                 }
             }
         }
 
         public static bool GoodixResetReturnCode_BI()
         {
-            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade") != null)
+            using (RegistryKey upgradeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade"))
+            if (upgradeKey != null)
             {
                 GoodixResetReturnCode = Registry.GetValue(ScreenXpertUpgrade_Registry, "GoodixResetReturnCode", "").ToString();
                 BIManager.BISendEventNoWait("ReturnCode_GoodixReset_" + GoodixResetReturnCode, BI_BEHAVIOR.BI_BEHAVIOR_EXIT_SXUPGRADE, BI_PAGES.PAGE_CLIENT, 1u);
@@ -844,13 +854,15 @@ namespace ScreenXpertUpgradeConsole {
                 if (hEvent != IntPtr.Zero)
                 {
                     GoodixUpdateBinReturnCode_BI();
+                    CloseHandle(hEvent);
                 }
             }
         }
 
         public static bool GoodixUpdateBinReturnCode_BI()
         {
-            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade") != null)
+            using (RegistryKey upgradeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade"))
+            if (upgradeKey != null)
             {
                 GoodixUpdateBinReturnCode = Registry.GetValue(ScreenXpertUpgrade_Registry, "GoodixUpdateBinReturnCode", "").ToString();
                 BIManager.BISendEventNoWait("ReturnCode_GoodixUpdateBin_" + GoodixUpdateBinReturnCode, BI_BEHAVIOR.BI_BEHAVIOR_EXIT_SXUPGRADE, BI_PAGES.PAGE_CLIENT, 1u);
@@ -873,13 +885,15 @@ namespace ScreenXpertUpgradeConsole {
                 if (hEvent != IntPtr.Zero)
                 {
                     GoodixUpdateCfgReturnCode_BI();
+                    CloseHandle(hEvent);
                 }
             }
         }
 
         public static bool GoodixUpdateCfgReturnCode_BI()
         {
-            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade") != null)
+            using (RegistryKey upgradeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade"))
+            if (upgradeKey != null)
             {
                 GoodixUpdateCfgReturnCode = Registry.GetValue(ScreenXpertUpgrade_Registry, "GoodixUpdateCfgReturnCode", "").ToString();
                 BIManager.BISendEventNoWait("ReturnCode_GoodixUpdateCfg_" + GoodixUpdateCfgReturnCode, BI_BEHAVIOR.BI_BEHAVIOR_EXIT_SXUPGRADE, BI_PAGES.PAGE_CLIENT, 1u);
@@ -902,12 +916,14 @@ namespace ScreenXpertUpgradeConsole {
                 if (hEvent != IntPtr.Zero)
                 {
                     GoodixReturnCode_BI();
+                    CloseHandle(hEvent);
                 }
             }
         }
 
         public static bool GoodixReturnCode_BI() {
-            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade") != null) {
+            using (RegistryKey upgradeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade"))
+            if (upgradeKey != null) {
                 // Three events go out per signal: firmware version, config version and config
                 // checksum. A missing value leaves an empty suffix.
                 GetVID = Registry.GetValue(ScreenXpertUpgrade_Registry, "GoodixFwVersion", "").ToString();
@@ -933,13 +949,15 @@ namespace ScreenXpertUpgradeConsole {
                 if (hEvent != IntPtr.Zero)
                 {
                     ScreenXpertInfReturnCode_BI();
+                    CloseHandle(hEvent);
                 }
             }
         }
 
         public static bool ScreenXpertInfReturnCode_BI()
         {
-            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade") != null)
+            using (RegistryKey upgradeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade"))
+            if (upgradeKey != null)
             {
                 ScreenXpertInfReturnCode = Registry.GetValue(ScreenXpertUpgrade_Registry, "ScreenXpertInfReturnCode", "").ToString();
                 BIManager.BISendEventNoWait("ReturnCode_ScreenXpertINF_" + ScreenXpertInfReturnCode, BI_BEHAVIOR.BI_BEHAVIOR_EXIT_SXUPGRADE, BI_PAGES.PAGE_CLIENT, 1u);
@@ -968,13 +986,15 @@ namespace ScreenXpertUpgradeConsole {
                     Bios_BI();
                     AtkINFVersion_BI();
                     One_WMIMethod_BI();
+                    CloseHandle(hEvent);
                 }
             }
         }
 
         public static bool FactoryToolReturnCode_BI()
         {
-            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade") != null)
+            using (RegistryKey upgradeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade"))
+            if (upgradeKey != null)
             {
                 FactoryToolReturnCode = Registry.GetValue(ScreenXpertUpgrade_Registry, "FactoryToolReturnCode", "").ToString();
                 BIManager.BISendEventNoWait("ReturnCode_FactoryTool_" + FactoryToolReturnCode, BI_BEHAVIOR.BI_BEHAVIOR_EXIT_SXUPGRADE, BI_PAGES.PAGE_CLIENT, 1u);
@@ -1052,7 +1072,8 @@ namespace ScreenXpertUpgradeConsole {
         public static void AtkINFVersion_BI()
         {
             string t_AtkINFVersion = "";
-            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade") != null)
+            using (RegistryKey upgradeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade"))
+            if (upgradeKey != null)
             {
                 t_AtkINFVersion = Registry.GetValue(ScreenXpertUpgrade_Registry, "AtkInfVersion", "").ToString();
 
@@ -1068,7 +1089,8 @@ namespace ScreenXpertUpgradeConsole {
         public static void One_WMIMethod_BI()
         {
             string t_One_WMIMethod_INT = "";
-            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade") != null)
+            using (RegistryKey upgradeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ScreenXpertUpgrade"))
+            if (upgradeKey != null)
             {
                 t_One_WMIMethod_INT = Registry.GetValue(ScreenXpertUpgrade_Registry, "One_WMIMethod_INT", "").ToString();
 
