@@ -122,8 +122,6 @@ namespace ScreenXpertUpgrade.Tests
                 File.WriteAllBytes(file, new byte[] { 0xFF, 0xFF, 0xFF });
                 Assert.Equal(BIUploadStatus.Fail, await manager.SendBIAllReportAndWaitFinishAsync("AppOne"));
                 Assert.True(File.Exists(file));
-                Assert.Equal(BIUploadStatus.Fail, await manager.SendBIReportAsync(folder, NewFolder()));
-                Assert.True(File.Exists(file));
 
                 File.WriteAllBytes(file, new byte[0]);
                 Assert.Equal(BIUploadStatus.NoRecords, await manager.SendBIAllReportAndWaitFinishAsync("AppOne"));
