@@ -57,16 +57,16 @@ namespace ScreenXpertUpgradeConsole
 
             // The animation thread ends after App.DownloadForm is set. It and the detection threads,
             // which never return, are background threads: closing the application ends them.
-            Thread dotAmination = new Thread(Animation_dot) { IsBackground = true };
-            dotAmination.Start();
+            Thread dotAnimation = new Thread(Animation_dot) { IsBackground = true };
+            dotAnimation.Start();
 
-            Thread QueryReturnCode = new Thread(Utility.AtkInfUpdate_DetectReturnCode) { IsBackground = true };
-            QueryReturnCode.Start();
+            Thread atkInfUpdateReturnCode = new Thread(Utility.AtkInfUpdate_DetectReturnCode) { IsBackground = true };
+            atkInfUpdateReturnCode.Start();
 
             // All detection threads start before the state check below, so they run even when
             // Loaded returns early.
-            Thread biosReturnCode = new Thread(Utility.FactoryTool_DetectReturnCode) { IsBackground = true };
-            biosReturnCode.Start();
+            Thread factoryToolReturnCode = new Thread(Utility.FactoryTool_DetectReturnCode) { IsBackground = true };
+            factoryToolReturnCode.Start();
 
             Thread g1UWPRemoveReturnCode = new Thread(Utility.G1UWPRemove_DetectReturnCode) { IsBackground = true };
             g1UWPRemoveReturnCode.Start();
@@ -148,7 +148,7 @@ namespace ScreenXpertUpgradeConsole
                 }
             }
 
-            return (IntPtr)0;
+            return IntPtr.Zero;
         }
 
         private IntPtr hwndSourceHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
@@ -174,7 +174,7 @@ namespace ScreenXpertUpgradeConsole
                 handled = true;
             }
 
-            return (IntPtr)0;
+            return IntPtr.Zero;
         }
         private void initBackgroundWorker()
         {
@@ -184,9 +184,9 @@ namespace ScreenXpertUpgradeConsole
             bw.WorkerReportsProgress = true;
             bw.WorkerSupportsCancellation = false;
 
-            bw.DoWork += new DoWorkEventHandler(bw_DoWork);
-            bw.ProgressChanged += new ProgressChangedEventHandler(bw_ProgressChanged);
-            bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bw_RunWorkerCompleted);
+            bw.DoWork += bw_DoWork;
+            bw.ProgressChanged += bw_ProgressChanged;
+            bw.RunWorkerCompleted += bw_RunWorkerCompleted;
         }
 
         private void bw_DoWork(object sender, DoWorkEventArgs e)
@@ -738,7 +738,7 @@ namespace ScreenXpertUpgradeConsole
         /// </summary>
         private void Animation_dot()
         {
-            while (1 == 1)
+            while (true)
             {
                 if (App.DownloadForm != null)
                 {
