@@ -48,9 +48,9 @@ namespace ScreenXpertUpgradeConsole {
         public static string GoodixResetReturnCode = "";
         public static string GoodixUpdateBinReturnCode = "";
         public static string GoodixUpdateCfgReturnCode = "";
-        public static string GetVID = "";
-        public static string GetCFGVersion = "";
-        public static string GetCFGCheckSum = "";
+        public static string GoodixFwVersion = "";
+        public static string GoodixCfgVersion = "";
+        public static string GoodixCfgCheckSum = "";
         public static string ScreenXpertInfReturnCode = "";
 
         [DllImport("wininet.dll")]
@@ -353,7 +353,6 @@ namespace ScreenXpertUpgradeConsole {
                 Directory.CreateDirectory(targetDirectory);
             }
 
-            string sourcefile = Path.Combine(sourcePath, fileName);
             string destFile = Path.Combine(targetPath, fileName);
 
             if (Directory.Exists(sourcePath)) {
@@ -635,18 +634,18 @@ namespace ScreenXpertUpgradeConsole {
         public static string GetHotKeyVersion()
         {
             Regex regex = new Regex(@"^[0-9]");
-            string t_UWPVersion = "HotKey_Not_Exist";
+            string t_HotKeyVersion = "HotKey_Not_Exist";
 
-            ProcessStartInfo GetUWPVersionInfo = new ProcessStartInfo();
-            GetUWPVersionInfo.FileName = "PowerShell";
-            GetUWPVersionInfo.RedirectStandardOutput = true;
-            GetUWPVersionInfo.RedirectStandardError = true;
-            GetUWPVersionInfo.UseShellExecute = false;
-            GetUWPVersionInfo.RedirectStandardInput = true;
-            GetUWPVersionInfo.CreateNoWindow = true;
+            ProcessStartInfo GetHotKeyVersionInfo = new ProcessStartInfo();
+            GetHotKeyVersionInfo.FileName = "PowerShell";
+            GetHotKeyVersionInfo.RedirectStandardOutput = true;
+            GetHotKeyVersionInfo.RedirectStandardError = true;
+            GetHotKeyVersionInfo.UseShellExecute = false;
+            GetHotKeyVersionInfo.RedirectStandardInput = true;
+            GetHotKeyVersionInfo.CreateNoWindow = true;
 
             var processForGetVersion = new Process();
-            processForGetVersion.StartInfo = GetUWPVersionInfo;
+            processForGetVersion.StartInfo = GetHotKeyVersionInfo;
             processForGetVersion.Start();
             // Let PowerShell to exit automatically
             processForGetVersion.StandardInput.WriteLine("Get-AppxPackage *B9ECED6F.BRIVERIAKeyboardHotkeys* | Select-Object Version");
@@ -664,12 +663,12 @@ namespace ScreenXpertUpgradeConsole {
                 // Same parsing as GetUWPVersion: the line holding the last '.', cut at the first
                 // line break. A line not starting with a digit yields "HotKey_Not_Exist", which
                 // Version cannot parse.
-                string[] UWPSplitChar = tmp.Substring(match2 + 1, tmp.Length - match2 - 1).Split('\n', '\r');
-                if (regex.IsMatch(UWPSplitChar[0]))
+                string[] HotKeySplitChar = tmp.Substring(match2 + 1, tmp.Length - match2 - 1).Split('\n', '\r');
+                if (regex.IsMatch(HotKeySplitChar[0]))
                 {
-                    t_UWPVersion = UWPSplitChar[0];
+                    t_HotKeyVersion = HotKeySplitChar[0];
                 }
-                return t_UWPVersion;
+                return t_HotKeyVersion;
 
 
             }
@@ -926,12 +925,12 @@ namespace ScreenXpertUpgradeConsole {
             if (upgradeKey != null) {
                 // Three events go out per signal: firmware version, config version and config
                 // checksum. A missing value leaves an empty suffix.
-                GetVID = Registry.GetValue(ScreenXpertUpgrade_Registry, "GoodixFwVersion", "").ToString();
-                GetCFGVersion = Registry.GetValue(ScreenXpertUpgrade_Registry, "GoodixCfgVersion", "").ToString();
-                GetCFGCheckSum = Registry.GetValue(ScreenXpertUpgrade_Registry, "GoodixCfgCheckSum", "").ToString();
-                BIManager.BISendEventNoWait("ReturnCode_Goodix_FwVersion_" + GetVID, BI_BEHAVIOR.BI_BEHAVIOR_EXIT_SXUPGRADE, BI_PAGES.PAGE_CLIENT, 1u);
-                BIManager.BISendEventNoWait("ReturnCode_Goodix_CfgVersion_" + GetCFGVersion, BI_BEHAVIOR.BI_BEHAVIOR_EXIT_SXUPGRADE, BI_PAGES.PAGE_CLIENT, 1u);
-                BIManager.BISendEventNoWait("ReturnCode_Goodix_CfgCheckSum_" + GetCFGCheckSum, BI_BEHAVIOR.BI_BEHAVIOR_EXIT_SXUPGRADE, BI_PAGES.PAGE_CLIENT, 1u);
+                GoodixFwVersion = Registry.GetValue(ScreenXpertUpgrade_Registry, "GoodixFwVersion", "").ToString();
+                GoodixCfgVersion = Registry.GetValue(ScreenXpertUpgrade_Registry, "GoodixCfgVersion", "").ToString();
+                GoodixCfgCheckSum = Registry.GetValue(ScreenXpertUpgrade_Registry, "GoodixCfgCheckSum", "").ToString();
+                BIManager.BISendEventNoWait("ReturnCode_Goodix_FwVersion_" + GoodixFwVersion, BI_BEHAVIOR.BI_BEHAVIOR_EXIT_SXUPGRADE, BI_PAGES.PAGE_CLIENT, 1u);
+                BIManager.BISendEventNoWait("ReturnCode_Goodix_CfgVersion_" + GoodixCfgVersion, BI_BEHAVIOR.BI_BEHAVIOR_EXIT_SXUPGRADE, BI_PAGES.PAGE_CLIENT, 1u);
+                BIManager.BISendEventNoWait("ReturnCode_Goodix_CfgCheckSum_" + GoodixCfgCheckSum, BI_BEHAVIOR.BI_BEHAVIOR_EXIT_SXUPGRADE, BI_PAGES.PAGE_CLIENT, 1u);
                 return true;
             } else {
                 BIManager.BISendEventNoWait("[ReturnCode_Goodix]ScreenXpertUpgrade registry open failed!", BI_BEHAVIOR.BI_BEHAVIOR_EXIT_SXUPGRADE, BI_PAGES.PAGE_CLIENT, 1u);
@@ -1062,8 +1061,7 @@ namespace ScreenXpertUpgradeConsole {
         }
         public static void Bios_BI()
         {
-            string biosName = "";
-            biosName = GetBiosName();
+            string biosName = GetBiosName();
 
             BIManager.BISendEventNoWait("ReturnCode_BIOS_Version_" + biosName, BI_BEHAVIOR.BI_BEHAVIOR_EXIT_SXUPGRADE, BI_PAGES.PAGE_CLIENT, 1u);
 
