@@ -100,12 +100,10 @@ namespace BusinessIntelligenceTransfer
         {
             get
             {
-                Int64 resultNum = 0;
                 lock (this._serialCountLock)
                 {
-                    resultNum = (Int64)this._trackSerialCount++;
-                };
-                return resultNum;
+                    return this._trackSerialCount++;
+                }
             }
         }
 
@@ -182,25 +180,25 @@ namespace BusinessIntelligenceTransfer
 
         private List<string> GetAllAbiFileListByPath(string path)
         {
-            List<string> dicPathTrackID = new List<string>();
+            List<string> abiFileList = new List<string>();
 
             try
             {
-                dicPathTrackID.Clear();
+                abiFileList.Clear();
                 if (Directory.Exists(path))
                 {
-                    dicPathTrackID = Directory.GetFiles(path, "*.abi").ToList();
+                    abiFileList = Directory.GetFiles(path, "*.abi").ToList();
                 }
 
-                if (dicPathTrackID.Count == 0)
+                if (abiFileList.Count == 0)
                     return null;
             }
             catch 
             {
-                dicPathTrackID = null;
+                abiFileList = null;
             }
 
-            return dicPathTrackID;
+            return abiFileList;
         }
 
         public async Task<BIUploadStatus> SendBIAllReportAsync()

@@ -63,10 +63,9 @@ namespace BusinessIntelligenceTransfer.Uploader
             try
             {
                 byte[] encrypted = Convert.FromBase64String(source);
-                byte[] decriptedRes;
-                decriptedRes = AESDecrypt(encrypted, InitHeader.Reverse().ToArray());
+                byte[] decryptedRes = AESDecrypt(encrypted, InitHeader.Reverse().ToArray());
 
-                strResult = Encoding.UTF8.GetString(decriptedRes);
+                strResult = Encoding.UTF8.GetString(decryptedRes);
             }
             catch
             {
@@ -80,8 +79,7 @@ namespace BusinessIntelligenceTransfer.Uploader
             string strResult = string.Empty;
             try
             {
-                byte[] sourceBytes;
-                sourceBytes = Encoding.UTF8.GetBytes(url);
+                byte[] sourceBytes = Encoding.UTF8.GetBytes(url);
 
                 strResult = Convert.ToBase64String(AESEncrypt(sourceBytes, InitHeader.Reverse().ToArray()));
             }
